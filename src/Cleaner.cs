@@ -338,8 +338,6 @@ namespace GarbageCleaner
                 // counts the bytes that were actually removed.
                 long before = DirSize(d);
                 try { Directory.Delete(d, true); } catch { }
-                // The list is built again after cleaning, so the folder count shown in the log
-                // reflects what remains, not what was deleted.
                 long after = DirSize(d);
                 freed += (before - after);
             }
@@ -501,7 +499,7 @@ namespace GarbageCleaner
             int done = 0;
             foreach (var it in items)
             {
-                if (!it.Checked) { done++; continue; }
+                if (!it.Checked) { done++; try { progress((int)(done*100.0/Math.Max(1,items.Count))); } catch { } continue; }
                 long freed = 0;
                 try
                 {
@@ -534,8 +532,9 @@ namespace GarbageCleaner
                     }
                     else if (it.Label.StartsWith("开发环境缓存"))
                     {
+                        int dirCount = GetDevCacheDirs().Count;
                         freed = CleanDevCache();
-                        log(string.Format("[完成] 开发环境缓存: 清理 {0} MB ({1} 个目录)", Math.Round((double)freed/1048576,1), GetDevCacheDirs().Count));
+                        log(string.Format("[完成] 开发环境缓存: 清理 {0} MB ({1} 个目录)", Math.Round((double)freed/1048576,1), dirCount));
                     }
                     else if (it.Label.StartsWith("浏览器缓存"))
                     {
