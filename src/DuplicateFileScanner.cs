@@ -79,11 +79,7 @@ namespace GarbageCleaner
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
             using (var sha = SHA256.Create())
             {
-                var bytes = new byte[4096]; int len;
-                // Only one Read of up to the first 4096 bytes is hashed, so files that differ
-                // after that point get the same value.
-                len = fs.Read(bytes, 0, bytes.Length);
-                var h = sha.ComputeHash(bytes, 0, len);
+                var h = sha.ComputeHash(fs);
                 var sb = new StringBuilder(64);
                 foreach (var b in h) sb.Append(b.ToString("x2"));
                 return sb.ToString();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -15,9 +16,13 @@ namespace GarbageCleaner
         private readonly TextBox logBox = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         // 停止按钮置位, 扫描通过 isCancelled 读取
         private volatile bool cancelled;
+        private int shownProgress;
+        private readonly List<KeyValuePair<ListView, ListViewItem>> pendingRows = new List<KeyValuePair<ListView, ListViewItem>>();
 
         private readonly List<CleanItem> cleanItems = Cleaner.GetCleanItems();
         private BufferedListView cleanList;
+        private BufferedListView driveList;
+        private BufferedListView folderList;
 
         public MainForm()
         {
@@ -35,7 +40,14 @@ namespace GarbageCleaner
             Controls.Add(tabs);
             Controls.Add(bottom);
 
+            var rowTimer = new System.Windows.Forms.Timer { Interval = 300 };
+            rowTimer.Tick += (s, e) => FlushRows();
+            rowTimer.Start();
+
             AddCleanTab();
+            AddDiskTab();
+            AddLargeFileTab();
+            AddDuplicateTab();
         }
 
         // ---------- 共用 ----------
@@ -58,6 +70,14 @@ namespace GarbageCleaner
             bar.Controls.Add(b);
         }
 
+        private static TextBox AddFolderBox(FlowLayoutPanel bar)
+        {
+            bar.Controls.Add(new Label { Text = "文件夹:", AutoSize = true, Anchor = AnchorStyles.Left });
+            var box = new TextBox { Text = Cleaner.UserProfile, Width = 400 };
+            bar.Controls.Add(box);
+            return box;
+        }
+
         private static BufferedListView NewList(params string[] columns)
         {
             var list = new BufferedListView { View = View.Details, FullRowSelect = true };
@@ -69,13 +89,31 @@ namespace GarbageCleaner
 
         private void Log(string line) => Ui(() => logBox.AppendText(line + Environment.NewLine));
 
-        private void SetProgress(int percent) => Ui(() => progressBar.Value = Math.Max(0, Math.Min(100, percent)));
+        // 只在百分比变化时更新, 免得逐次 BeginInvoke 把界面堵死
+        private void SetProgress(int percent)
+        {
+            if (Interlocked.Exchange(ref shownProgress, percent) != percent)
+                Ui(() => progressBar.Value = Math.Max(0, Math.Min(100, percent)));
+        }
+
+        /// <summary>后台找到的行先攒起来, 由界面定时器每次加入一批, 免得逐行 BeginInvoke 把界面堵死</summary>
+        private void AddRows(ListView list, params ListViewItem[] rows)
+        {
+            lock (pendingRows) foreach (var row in rows) pendingRows.Add(new KeyValuePair<ListView, ListViewItem>(list, row));
+        }
+
+        private void FlushRows()
+        {
+            KeyValuePair<ListView, ListViewItem>[] rows;
+            lock (pendingRows) { rows = pendingRows.ToArray(); pendingRows.Clear(); }
+            foreach (var g in rows.GroupBy(r => r.Key)) g.Key.Items.AddRange(g.Select(r => r.Value).ToArray());
+        }
 
         /// <summary>耗时工作放到后台线程, 结果经 BeginInvoke 回到界面</summary>
         private void RunBackground(Action work)
         {
             cancelled = false;
-            progressBar.Value = 0;
+            progressBar.Value = shownProgress = 0;
             var t = new Thread(() =>
             {
                 try { work(); }
@@ -146,6 +184,123 @@ namespace GarbageCleaner
             if (it.Label.StartsWith("缩略图缓存")) return Cleaner.FileSizeSum(it.Path, "thumbcache_*");
             if (it.Label.StartsWith("蓝屏转储")) return File.Exists(@"C:\Windows\MEMORY.DMP") ? new FileInfo(@"C:\Windows\MEMORY.DMP").Length : 0;
             return Cleaner.DirSize(it.Path);
+        }
+
+        // ---------- 磁盘分析 ----------
+
+        private void AddDiskTab()
+        {
+            driveList = NewList("分区", "卷标", "总容量", "已用", "可用", "使用率");
+            driveList.MultiSelect = false;
+            driveList.Dock = DockStyle.Top;
+            driveList.Height = 160;
+            folderList = NewList("文件夹", "大小");
+            folderList.Columns[0].Width = 400;
+            folderList.Dock = DockStyle.Fill;
+            var body = new Panel();
+            body.Controls.Add(folderList);
+            body.Controls.Add(driveList);
+            var bar = AddTab("磁盘分析", body);
+            AddButton(bar, "刷新", FillDrives);
+            AddButton(bar, "优化", OptimizeDrive);
+            AddButton(bar, "文件夹占用", ShowFolderSizes);
+            FillDrives();
+        }
+
+        private void FillDrives()
+        {
+            driveList.Items.Clear();
+            foreach (var d in DiskAnalyzer.GetDrives())
+                driveList.Items.Add(new ListViewItem(new[] { d.Name, d.Label, FormatSize(d.Total), FormatSize(d.Used), FormatSize(d.Free), d.PercentUsed + "%" }));
+        }
+
+        private string SelectedDrive()
+        {
+            if (driveList.SelectedItems.Count == 0) { Log("请先选择一个分区"); return null; }
+            return driveList.SelectedItems[0].Text;
+        }
+
+        private void OptimizeDrive()
+        {
+            string drive = SelectedDrive();
+            if (drive == null) return;
+            // Optimize 自己记录失败后再抛出, 这里不再重复记录
+            RunBackground(() => { try { DiskOptimizer.Optimize(drive, Log); } catch { } });
+        }
+
+        private void ShowFolderSizes()
+        {
+            string drive = SelectedDrive();
+            if (drive == null) return;
+            // "C:" 是当前目录相对路径, 加上分隔符才是根目录
+            string root = drive.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            folderList.Items.Clear();
+            Log("正在统计 " + root + " 下的文件夹占用...");
+            RunBackground(() =>
+            {
+                var sizes = DiskSpaceAnalyzer.GetFolderSizes(root);
+                AddRows(folderList, sizes.Select(f => new ListViewItem(new[] { f.Name, FormatSize(f.Size) })).ToArray());
+                Log("文件夹占用统计完成: " + sizes.Count + " 个文件夹");
+            });
+        }
+
+        // ---------- 大文件 ----------
+
+        private void AddLargeFileTab()
+        {
+            var list = NewList("路径", "大小", "修改时间");
+            list.Columns[0].Width = 600;
+            var bar = AddTab("大文件", list);
+            var folder = AddFolderBox(bar);
+            bar.Controls.Add(new Label { Text = "最小(MB):", AutoSize = true, Anchor = AnchorStyles.Left });
+            var minMB = new NumericUpDown { Minimum = 0, Maximum = 1000000, Value = 100, Width = 80 };
+            bar.Controls.Add(minMB);
+            AddButton(bar, "扫描", () =>
+            {
+                string root = folder.Text;
+                long minSize = (long)minMB.Value * 1048576;
+                list.Items.Clear();
+                RunBackground(() =>
+                {
+                    LargeFileScanner.Find(root, minSize,
+                        f => AddRows(list, new ListViewItem(new[] { f.Path, FormatSize(f.Size), f.LastWrite.ToString("yyyy-MM-dd HH:mm") })),
+                        () => cancelled);
+                    Log(cancelled ? "大文件扫描已停止" : "大文件扫描完成");
+                });
+            });
+        }
+
+        // ---------- 重复文件 ----------
+
+        private void AddDuplicateTab()
+        {
+            var list = NewList("组", "路径", "大小", "SHA256");
+            list.Columns[1].Width = 500;
+            var bar = AddTab("重复文件", list);
+            var folder = AddFolderBox(bar);
+            AddButton(bar, "扫描", () =>
+            {
+                string root = folder.Text;
+                int groupNo = 0;
+                list.Items.Clear();
+                RunBackground(() =>
+                {
+                    DuplicateFileScanner.Find(root, g =>
+                    {
+                        // 候选组里哈希不同的也会报告: 只显示非空哈希与组内其他路径相同的那些
+                        var sets = Enumerable.Range(0, g.Paths.Count)
+                            .Where(i => g.PathHashes[i] != "")
+                            .GroupBy(i => g.PathHashes[i])
+                            .Where(set => set.Count() > 1);
+                        foreach (var set in sets)
+                        {
+                            string no = (++groupNo).ToString();
+                            AddRows(list, set.Select(i => new ListViewItem(new[] { no, g.Paths[i], FormatSize(g.Size), set.Key })).ToArray());
+                        }
+                    }, SetProgress, () => cancelled);
+                    Log(cancelled ? "重复文件扫描已停止" : "重复文件扫描完成");
+                });
+            });
         }
     }
 }
