@@ -23,6 +23,14 @@ namespace GarbageCleaner
         private BufferedListView cleanList;
         private BufferedListView driveList;
         private BufferedListView folderList;
+        private BufferedListView softwareList;
+        private List<SoftwareItem> softwareItems;
+        private BufferedListView startupList;
+        private List<StartupItem> startupItems;
+        // 程序旁的 backup 目录: 软件残留的 .reg 备份, 以及 StartupManager 的 backup\startup
+        private readonly string backupDir = Path.Combine(Application.StartupPath, "backup");
+
+        private delegate bool ItemAction<T>(T item, out string message);
 
         public MainForm()
         {
@@ -48,6 +56,9 @@ namespace GarbageCleaner
             AddDiskTab();
             AddLargeFileTab();
             AddDuplicateTab();
+            StartupManager.SetBackupDir(backupDir);
+            AddSoftwareTab();
+            AddStartupTab();
         }
 
         // ---------- 共用 ----------
@@ -121,6 +132,20 @@ namespace GarbageCleaner
             });
             t.IsBackground = true;
             t.Start();
+        }
+
+        /// <summary>后台逐项执行, 结果写入日志, 然后在界面线程重新扫描列表</summary>
+        private void RunOnItems<T>(List<T> items, Func<T, string> name, ItemAction<T> action, Action rescan)
+        {
+            RunBackground(() =>
+            {
+                foreach (var it in items)
+                {
+                    bool ok = action(it, out string message);
+                    Log(string.Format("[{0}] {1}: {2}", ok ? "完成" : "跳过", name(it), message));
+                }
+                Ui(rescan);
+            });
         }
 
         private static string FormatSize(long bytes)
@@ -302,5 +327,62 @@ namespace GarbageCleaner
                 });
             });
         }
+
+        // ---------- 软件管理 ----------
+
+        private void AddSoftwareTab()
+        {
+            softwareList = NewList("编号", "状态", "名称", "发布者", "版本", "大小(MB)", "安装位置");
+            softwareList.CheckBoxes = true;
+            softwareList.Columns[0].Width = 60;
+            softwareList.Columns[2].Width = 250;
+            var bar = AddTab("软件管理", softwareList);
+            AddButton(bar, "刷新", FillSoftware);
+            AddButton(bar, "清理残留", () =>
+            {
+                Directory.CreateDirectory(backupDir);
+                RunOnItems(TickedSoftware(), s => s.Name, (SoftwareItem s, out string m) => SoftwareScanner.CleanResidue(s, backupDir, out m), FillSoftware);
+            });
+            AddButton(bar, "卸载", () => RunOnItems(TickedSoftware(), s => s.Name, SoftwareScanner.Uninstall, FillSoftware));
+            FillSoftware();
+        }
+
+        private void FillSoftware()
+        {
+            softwareItems = SoftwareScanner.Scan();
+            softwareList.Items.Clear();
+            foreach (var s in softwareItems)
+                softwareList.Items.Add(new ListViewItem(new[] { s.Id.ToString(), s.Status, s.Name, s.Publisher, s.Version, s.SizeMB, s.InstallLoc }) { Checked = s.Selected });
+        }
+
+        private List<SoftwareItem> TickedSoftware()
+        {
+            for (int i = 0; i < softwareItems.Count; i++) softwareItems[i].Selected = softwareList.Items[i].Checked;
+            return softwareItems.Where(s => s.Selected).ToList();
+        }
+
+        // ---------- 启动项 ----------
+
+        private void AddStartupTab()
+        {
+            startupList = NewList("编号", "名称", "命令", "位置", "已启用", "受保护");
+            startupList.Columns[0].Width = 50;
+            startupList.Columns[2].Width = 350;
+            var bar = AddTab("启动项", startupList);
+            AddButton(bar, "刷新", FillStartup);
+            AddButton(bar, "禁用", () => RunOnItems(SelectedStartup(), s => s.Name, StartupManager.Disable, FillStartup));
+            AddButton(bar, "启用", () => RunOnItems(SelectedStartup(), s => s.Name, StartupManager.Enable, FillStartup));
+            FillStartup();
+        }
+
+        private void FillStartup()
+        {
+            startupItems = StartupManager.Scan();
+            startupList.Items.Clear();
+            foreach (var s in startupItems)
+                startupList.Items.Add(new ListViewItem(new[] { s.Id.ToString(), s.Name, s.Command, s.Location, s.Enabled ? "是" : "否", s.Protected ? "是" : "否" }));
+        }
+
+        private List<StartupItem> SelectedStartup() => startupList.SelectedIndices.Cast<int>().Select(i => startupItems[i]).ToList();
     }
 }
