@@ -68,8 +68,9 @@ namespace GarbageCleaner
 
         /// <summary>
         /// Returns the total bytes under path, recursing into subfolders. A missing or empty path
-        /// gives 0, and files that cannot be read are skipped. If enumeration fails partway, the
-        /// sum counted so far is returned, so the result can be lower than the real size.
+        /// gives 0, and files that cannot be read are skipped. Each subfolder is summed on its own,
+        /// so one that cannot be opened adds nothing and the others are still counted. Links
+        /// (reparse points) are not followed: cleaning removes a link, not what it points to.
         /// </summary>
         public static long DirSize(string path)
         {
@@ -77,10 +78,12 @@ namespace GarbageCleaner
             long size = 0;
             try
             {
-                foreach (var f in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                foreach (var f in Directory.EnumerateFiles(path))
                 {
                     try { size += new FileInfo(f).Length; } catch { }
                 }
+                foreach (var d in new DirectoryInfo(path).EnumerateDirectories())
+                    if ((d.Attributes & FileAttributes.ReparsePoint) == 0) size += DirSize(d.FullName);
             }
             catch { }
             return size;
@@ -299,7 +302,9 @@ namespace GarbageCleaner
 
         /// <summary>
         /// Walks depth first and stops as soon as outList reaches max. A match is added but not
-        /// entered, so a node_modules folder inside another one is never listed on its own.
+        /// entered, so a node_modules folder inside another one is never listed on its own. The scan
+        /// roots overlap (the profile holds Documents, and Source and source may be one folder), so a
+        /// folder already listed, in any letter case, is not added again.
         /// </summary>
         private static void CollectDevDirs(string root, string name, int depth, List<string> outList, int max)
         {
@@ -312,7 +317,7 @@ namespace GarbageCleaner
                     string sname = System.IO.Path.GetFileName(sub);
                     if (string.Equals(sname, name, StringComparison.OrdinalIgnoreCase))
                     {
-                        outList.Add(sub);
+                        if (!outList.Exists(d => string.Equals(d, sub, StringComparison.OrdinalIgnoreCase))) outList.Add(sub);
                         continue;
                     }
                     if (depth > 1) CollectDevDirs(sub, name, depth - 1, outList, max);
@@ -383,8 +388,8 @@ namespace GarbageCleaner
         }
 
         /// <summary>
-        /// Waits at most 15 seconds, and the exit code of powercfg is not read. So true means the
-        /// process started, not that hibernation was switched off.
+        /// Waits at most 15 seconds; true only when powercfg has exited with 0, so a run without
+        /// administrator rights reports failure.
         /// </summary>
         public static bool DisableHiber(out string msg)
         {
@@ -397,7 +402,7 @@ namespace GarbageCleaner
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 using (var p = System.Diagnostics.Process.Start(psi))
-                    p.WaitForExit(15000);
+                    if (!p.WaitForExit(15000) || p.ExitCode != 0) { msg = "powercfg /h off 未成功(需要管理员权限)"; return false; }
                 msg = "休眠已关闭, hiberfil.sys 已删除(需要时可重新开启: 管理员运行 powercfg /h on)";
                 return true;
             }
@@ -453,7 +458,7 @@ namespace GarbageCleaner
             // The service is stopped only if it was running, and restarted only in that case, so a
             // service that was already stopped stays stopped.
             try { wasRunning = new System.ServiceProcess.ServiceController("wuauserv").Status == System.ServiceProcess.ServiceControllerStatus.Running; } catch { }
-            if (wasRunning) { try { new System.ServiceProcess.ServiceController("wuauserv").Stop(); } catch { } }
+            if (wasRunning) { try { var sc = new System.ServiceProcess.ServiceController("wuauserv"); sc.Stop(); sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); } catch { } }
             // The folder is cleaned even if the stop failed. Files still held by the service are
             // skipped inside CleanDir.
             freed = CleanDir(@"C:\Windows\SoftwareDistribution\Download");

@@ -60,8 +60,10 @@ namespace GarbageCleaner
                     UseShellExecute = false, CreateNoWindow = true,
                     RedirectStandardOutput = true, RedirectStandardError = true
                 };
-                // Only standard error is read, and only after waiting up to one hour.
+                // Standard output (the progress text) is drained in the background so the tool never
+                // blocks on a full pipe; only standard error is logged, after waiting up to one hour.
                 using (var p = System.Diagnostics.Process.Start(psi)) {
+                    p.BeginOutputReadLine();
                     p.WaitForExit(60 * 60 * 1000);
                     string err = p.StandardError.ReadToEnd();
                     if (!string.IsNullOrEmpty(err)) log("defrag 输出: " + err.Trim());

@@ -79,7 +79,13 @@ namespace GarbageCleaner
                                         int q1 = us.IndexOf('"');
                                         int q2 = us.IndexOf('"', q1 + 1);
                                         if (q1 >= 0 && q2 > q1) exe = us.Substring(q1 + 1, q2 - q1 - 1);
-                                        else { int sp = us.IndexOf(' '); exe = sp > 0 ? us.Substring(0, sp) : us; }
+                                        else {
+                                            // Unquoted: like Windows, take the first prefix ending at a
+                                            // space that is a file, so C:\Program Files\... is not cut.
+                                            int sp = us.IndexOf(' ');
+                                            while (sp > 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us.Substring(0, sp)))) sp = us.IndexOf(' ', sp + 1);
+                                            exe = sp > 0 ? us.Substring(0, sp) : us;
+                                        }
                                         if (!string.IsNullOrEmpty(exe)) {
                                             // A path that is still relative after expansion is
                                             // checked against the current directory.
@@ -218,7 +224,11 @@ namespace GarbageCleaner
                 }
                 else
                 {
+                    // Like Windows, the first prefix ending at a space that is a file is the program
+                    // (C:\Program Files\...); with none, a bare name such as msiexec ends at the first space.
                     int sp = us.IndexOf(' ');
+                    while (sp > 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us.Substring(0, sp)))) sp = us.IndexOf(' ', sp + 1);
+                    if (sp < 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us))) sp = us.IndexOf(' ');
                     if (sp > 0) { exe = us.Substring(0, sp); args = us.Substring(sp + 1); }
                     else exe = us;
                 }

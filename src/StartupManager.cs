@@ -165,12 +165,14 @@ namespace GarbageCleaner
 
         /// <summary>
         /// Moves a registry entry into the backup key, or a startup file into the backup folder;
-        /// returns false with a message instead of throwing.
+        /// returns false with a message instead of throwing. Entries listed from the backups are
+        /// already disabled and are refused.
         /// </summary>
         public static bool Disable(StartupItem item, out string msg)
         {
             msg = "";
             if (item.Protected) { msg = "受保护项目, 拒绝禁用"; return false; }
+            if (!item.Enabled) { msg = "该项目已禁用, 无需再禁用"; return false; }
 
             try
             {
@@ -214,7 +216,11 @@ namespace GarbageCleaner
                     // their original kind.
                     var strVal = Convert.ToString(val);
                     using var bk = Registry.CurrentUser.CreateSubKey(backupKeyPath);
-                    bk.SetValue(valName, strVal);
+                    // A backup of the same name (from another Run key, or disabled earlier) is kept:
+                    // this one takes the first free name such as "X (2)".
+                    var bkName = valName;
+                    for (int n = 2; bk.GetValue(bkName) != null; n++) bkName = valName + " (" + n + ")";
+                    bk.SetValue(bkName, strVal);
                     // Deleted only after the copy into the backup key, so a failure in between
                     // leaves the entry still enabled.
                     key.DeleteValue(valName, false);
@@ -224,8 +230,8 @@ namespace GarbageCleaner
                 if (!string.IsNullOrEmpty(item.FilePath))
                 {
                     var backupDir = Path.Combine(BackupDirRoot, "startup");
-                    // Unlike the registry branch, this runs even when no root is set, giving a
-                    // folder relative to the working directory.
+                    // Without a root the file would go to a relative folder that Scan never reads.
+                    if (string.IsNullOrEmpty(BackupDirRoot)) { msg = "未设置备份目录, 无法禁用"; return false; }
                     if (!Directory.Exists(backupDir)) Directory.CreateDirectory(backupDir);
                     if (!File.Exists(item.FilePath)) { msg = "文件不存在"; return false; }
                     var dst = Path.Combine(backupDir, Path.GetFileName(item.FilePath));

@@ -54,21 +54,28 @@ public class CleanerTests
         string found = Path.Combine(root, "app", "node_modules");
         string nested = Path.Combine(found, "pkg", "node_modules");
         string tooDeep = Path.Combine(root, "a", "b", "node_modules");
+        // Documents is a scan root of its own and lies under the profile, which is scanned too.
+        string docs = Path.Combine(Cleaner.UserProfile, "Documents", Path.GetFileName(root));
+        string inDocs = Path.Combine(docs, "node_modules");
         MakeFile(Path.Combine(nested, "index.js"), 1000);
         MakeFile(Path.Combine(tooDeep, "index.js"), 1000);
+        MakeFile(Path.Combine(inDocs, "index.js"), 1000);
 
         var dirs = Cleaner.GetDevCacheDirs();
         Assert.Contains(found, dirs);
+        Assert.Single(dirs, inDocs);
         Assert.DoesNotContain(nested, dirs);
         Assert.DoesNotContain(tooDeep, dirs);
 
         var items = Cleaner.GetCleanItems();
         foreach (var it in items) it.Checked = it.Label.StartsWith("开发环境缓存");
         var log = Clean(items);
-        Assert.Contains(log, l => l.StartsWith("[完成] 开发环境缓存") && l.EndsWith("(1 个目录)"));
+        Assert.Contains(log, l => l.StartsWith("[完成] 开发环境缓存") && l.EndsWith("(2 个目录)"));
         Assert.False(Directory.Exists(found));
+        Assert.False(Directory.Exists(inDocs));
         Assert.True(File.Exists(Path.Combine(tooDeep, "index.js")));
         Directory.Delete(root, true);
+        Directory.Delete(docs);
     }
 
     [Fact]

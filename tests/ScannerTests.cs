@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using GarbageCleaner;
 using Xunit;
 
@@ -28,6 +30,22 @@ public class ScannerTests
 
         Assert.Equal(new[] { "big", "mid", "small" }, sizes.Select(f => f.Name));
         Assert.Equal(new long[] { 3000, 2000, 100 }, sizes.Select(f => f.Size));
+    }
+
+    [Fact]
+    public async Task Optimize_LogsTheEndOfATalkativeTool()
+    {
+        // defrag.exe is found on PATH; like the real one, this one writes more progress than a pipe holds.
+        string tool = MakeFile("bin/defrag.exe", new byte[0]);
+        File.WriteAllText(tool, "#!/bin/sh\nyes 'pass 1: 10% optimized' 2>/dev/null | head -c 200000\necho \"defrag.exe $*\" >&2\n");
+        Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(tool) + Path.PathSeparator + path);
+        var log = new List<string>();
+        var work = Task.Run(() => DiskOptimizer.Optimize("C:", log.Add));
+        try { Assert.Same(work, await Task.WhenAny(work, Task.Delay(30000))); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        Assert.Equal(new[] { "defrag 输出: defrag.exe C: /O", "优化结束(退出码 0)" }, log.Skip(1));
     }
 
     [Fact]
