@@ -25,12 +25,12 @@ namespace GarbageCleaner
 
             var ps = new Stack<string>();
             ps.Push(root);
-            int files = 0; long scanned = 0;
-            while (ps.Count > 0 && files++ < 800000)
+            int dirCount = 0;
+            while (ps.Count > 0 && dirCount++ < 800000)
             {
                 // Progress is reported every 1024 directories as a share of the 800000-directory
                 // cap. For example, 204800 directories gives 25%, so it rarely reaches 100.
-                if (((files & 1023) == 0) && (onProgress != null)) onProgress((int)(files * 100.0 / 800000));
+                if (((dirCount & 1023) == 0) && (onProgress != null)) onProgress((int)(dirCount * 100.0 / 800000));
                 if (isCancelled != null && isCancelled()) return;
                 string dir = ps.Pop();
                 IEnumerable<string> dirs = null;
@@ -48,7 +48,6 @@ namespace GarbageCleaner
                         if (!map.TryGetValue(key, out list)) { list = new List<string>(); map[key] = list; size[key] = fi.Length; }
                         // Paths beyond the first 50 for a key are dropped from comparison.
                         if (list.Count < 50) list.Add(f); // 相同 key 最多 50 个候选; 可进一步减少内存
-                        scanned++;
                     } catch {} } }
             }
 

@@ -17,10 +17,10 @@ namespace GarbageCleaner
         {
             var ps = new Stack<string>();
             ps.Push(root);
-            int files = 0;
-            // The cap counts directories popped, not files, and stops after 500000 directories.
+            int dirCount = 0;
+            // The cap counts directories popped and stops after 500000 directories.
             // Any folders left on the stack are silently skipped.
-            while (ps.Count > 0 && files++ < 500000)
+            while (ps.Count > 0 && dirCount++ < 500000)
             {
                 if (isCancelled != null && isCancelled()) return;
                 string dir = ps.Pop();
