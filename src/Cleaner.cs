@@ -510,7 +510,7 @@ namespace GarbageCleaner
                 {
                     if (it.IsRecycle)
                     {
-                        long f; bool ok = CleanRecycleBin(out f); freed = f;
+                        bool ok = CleanRecycleBin(out freed);
                         // Bytes are shown as MB with one decimal place, for example 5 767 168 /
                         // 1048576 gives 5.5.
                         log(string.Format("[{0}] 回收站: 清理 {1} MB", ok ? "完成" : "跳过", Math.Round((double)freed/1048576,1)));

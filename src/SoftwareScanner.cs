@@ -146,13 +146,13 @@ namespace GarbageCleaner
                 // same second apart.
                 string ts = DateTime.Now.ToString("yyyyMMddHHmmss");
                 string backupFile = Path.Combine(backupDir, keyName + "_" + item.Id + "_" + ts + ".reg");
-                string userHive = regPath.StartsWith("HKLM:\\") ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
-                string subKeyPath = userHive + "\\" + regPath.Substring(6).Replace('/', '\\');
+                string hiveName = regPath.StartsWith("HKLM:\\") ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
+                string fullKeyPath = hiveName + "\\" + regPath.Substring(6).Replace('/', '\\');
                 // Both paths are placed inside quotes on the reg.exe command line, so a quote
                 // character inside either one would break the argument quoting.
-                if (subKeyPath.Contains("\"") || backupFile.Contains("\"")) { message = "注册表路径异常, 拒绝清理"; return false; }
+                if (fullKeyPath.Contains("\"") || backupFile.Contains("\"")) { message = "注册表路径异常, 拒绝清理"; return false; }
                 var psi = new ProcessStartInfo("reg.exe",
-                    "export \"" + subKeyPath + "\" \"" + backupFile + "\" /y");
+                    "export \"" + fullKeyPath + "\" \"" + backupFile + "\" /y");
                 psi.CreateNoWindow = true; psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
                 using (Process p = Process.Start(psi))

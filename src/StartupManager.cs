@@ -190,11 +190,10 @@ namespace GarbageCleaner
                         // The timestamp in the name keeps repeated disables of the same value from
                         // overwriting earlier exports.
                         var backupFile = Path.Combine(backupDir, $"{item.RegValue}_{DateTime.Now:yyyyMMddHHmmss}.reg");
-                        var regPath = item.RegKeyPath;
                         var psi = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = Path.Combine(Environment.SystemDirectory, "reg.exe"),
-                            Arguments = $"export \"{regPath}\" \"{backupFile}\" /y",
+                            Arguments = $"export \"{item.RegKeyPath}\" \"{backupFile}\" /y",
                             UseShellExecute = false,
                             CreateNoWindow = true
                         };
@@ -205,10 +204,10 @@ namespace GarbageCleaner
 
                     // 读取原值并复制到备份键，再删除原值
                     var valName = item.RegValue;
-                    var hkey = item.RegKeyPath.Substring(item.RegKeyPath.IndexOf("SOFTWARE\\", StringComparison.Ordinal));
+                    var regKeyPath = item.RegKeyPath.Substring(item.RegKeyPath.IndexOf("SOFTWARE\\", StringComparison.Ordinal));
                     using var rk = RegistryKey.OpenBaseKey(item.RegKeyPath.StartsWith("HKEY_CURRENT_USER") ? RegistryHive.CurrentUser : RegistryHive.LocalMachine, RegistryView.Registry64);
                     // Opened writable because the value is deleted from it below.
-                    using var key = rk.OpenSubKey(hkey, true);
+                    using var key = rk.OpenSubKey(regKeyPath, true);
                     if (key == null) { msg = "注册表键不存在(可能已删除)"; return false; }
                     var val = key.GetValue(valName);
                     if (val == null) { msg = "值不存在(可能已禁用)"; return false; }
