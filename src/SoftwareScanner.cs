@@ -26,6 +26,17 @@ namespace GarbageCleaner
         private const string SystemKeywords =
             "安全|杀毒|defender|驱动|driver|运行库|Visual C\\+\\+|\\.NET|Update|更新|显卡|芯片组|Intel|NVIDIA|AMD|Realtek|系统|Windows|OEM|备份|恢复|远程|防火墙|VPN|加密|身份|主板|声卡|网卡|服务|KB";
 
+        /// <summary>
+        /// For an unquoted command, like Windows: the first space that ends a prefix which is a file
+        /// (so C:\Program Files\... is not cut there); 0 or less when there is none.
+        /// </summary>
+        private static int ProgramEnd(string command)
+        {
+            int sp = command.IndexOf(' ');
+            while (sp > 0 && !File.Exists(Environment.ExpandEnvironmentVariables(command.Substring(0, sp)))) sp = command.IndexOf(' ', sp + 1);
+            return sp;
+        }
+
         /// <summary>扫描注册表中所有已安装的软件</summary>
         public static List<SoftwareItem> Scan()
         {
@@ -80,10 +91,7 @@ namespace GarbageCleaner
                                         int q2 = us.IndexOf('"', q1 + 1);
                                         if (q1 >= 0 && q2 > q1) exe = us.Substring(q1 + 1, q2 - q1 - 1);
                                         else {
-                                            // Unquoted: like Windows, take the first prefix ending at a
-                                            // space that is a file, so C:\Program Files\... is not cut.
-                                            int sp = us.IndexOf(' ');
-                                            while (sp > 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us.Substring(0, sp)))) sp = us.IndexOf(' ', sp + 1);
+                                            int sp = ProgramEnd(us);
                                             exe = sp > 0 ? us.Substring(0, sp) : us;
                                         }
                                         if (!string.IsNullOrEmpty(exe)) {
@@ -224,10 +232,8 @@ namespace GarbageCleaner
                 }
                 else
                 {
-                    // Like Windows, the first prefix ending at a space that is a file is the program
-                    // (C:\Program Files\...); with none, a bare name such as msiexec ends at the first space.
-                    int sp = us.IndexOf(' ');
-                    while (sp > 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us.Substring(0, sp)))) sp = us.IndexOf(' ', sp + 1);
+                    // With no file prefix, a bare name such as msiexec ends at the first space.
+                    int sp = ProgramEnd(us);
                     if (sp < 0 && !File.Exists(Environment.ExpandEnvironmentVariables(us))) sp = us.IndexOf(' ');
                     if (sp > 0) { exe = us.Substring(0, sp); args = us.Substring(sp + 1); }
                     else exe = us;
